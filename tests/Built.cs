@@ -1,0 +1,45 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+// The built programs, run by mono as their users would, and the setup's own methods reached by reflection.
+internal static class Built {
+    public static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
+    public static readonly string SetupExe = Path.Combine(Folder, "Survival-Prime-Evil-HD-Pilot-Setup.exe");
+    public static readonly Assembly SetupAssembly = Assembly.LoadFrom(SetupExe);
+
+    public static string NewFolder() {
+        string path = Path.Combine(Path.GetTempPath(), "spe-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(path);
+        return path;
+    }
+
+    public static string Write(string folder, string name, string text) {
+        string path = Path.Combine(folder, name);
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    public static Tuple<int, string, string> Run(string exe, params string[] args) {
+        var info = new ProcessStartInfo("mono", string.Join(" ", new[] { exe }.Concat(args).Select(a => "\"" + a + "\""))) {
+            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+        };
+        using (var process = Process.Start(info)) {
+            var error = process.StandardError.ReadToEndAsync();
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return Tuple.Create(process.ExitCode, output, error.Result.Trim());
+        }
+    }
+
+    public static object Call(string method, params object[] args) {
+        try {
+            return SetupAssembly.GetType("Setup").GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
+        } catch (TargetInvocationException ex) {
+            throw ex.InnerException;
+        }
+    }
+}
