@@ -10,8 +10,14 @@ internal static class Built {
     public static readonly string SetupExe = Path.Combine(Folder, "Survival-Prime-Evil-HD-Pilot-Setup.exe");
     public static readonly Assembly SetupAssembly = Assembly.LoadFrom(SetupExe);
 
+    private static readonly string Scratch = Path.Combine(Path.GetTempPath(), "spe-tests");
+
+    static Built() {
+        if (Directory.Exists(Scratch)) Directory.Delete(Scratch, true);
+    }
+
     public static string NewFolder() {
-        string path = Path.Combine(Path.GetTempPath(), "spe-test-" + Guid.NewGuid().ToString("N"));
+        string path = Path.Combine(Scratch, Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(path);
         return path;
     }
