@@ -10,6 +10,8 @@ internal static class Built {
     public static readonly string SetupExe = Path.Combine(Folder, "Survival-Prime-Evil-HD-Pilot-Setup.exe");
     public static readonly Assembly SetupAssembly = Assembly.LoadFrom(SetupExe);
 
+    public const string BaseGameCheck = "This installer requires D2 Survivors 2026.1130.1 (build 20261130.1).";
+    public const string OurGame = "{\"name\":\"survival-prime-evil\"}";
     private static readonly string Scratch = Path.Combine(Path.GetTempPath(), "spe-tests");
 
     static Built() {
@@ -39,6 +41,12 @@ internal static class Built {
             process.WaitForExit();
             return Tuple.Create(process.ExitCode, output, error.Result.Trim());
         }
+    }
+
+    // The silent install of a made-up package, which no install gets past the base-game check with.
+    public static Tuple<int, string, string> Install(string folder) {
+        string package = Write(NewFolder(), "app.asar", "not the supported package");
+        return Run(SetupExe, "--install", package, folder);
     }
 
     public static object Call(string method, params object[] args) {

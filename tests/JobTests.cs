@@ -7,8 +7,6 @@ using System.Windows.Forms;
 using Xunit;
 
 public class JobTests {
-    private const string BaseGameCheck = "This installer requires D2 Survivors 2026.1130.1 (build 20261130.1).";
-
     [Fact]
     public void LauncherFromThePayloadStartsTheRuntimeWithTheGameAndProfile() {
         string root = Built.NewFolder();
@@ -18,7 +16,7 @@ public class JobTests {
         using (var output = File.Create(launcher)) input.CopyTo(output);
         Directory.CreateDirectory(Path.Combine(root, "runtime"));
         File.Copy(Path.Combine(Built.Folder, "electron.exe"), Path.Combine(root, "runtime", "electron.exe"));
-        Built.Write(root, "game/package.json", "{\"name\":\"survival-prime-evil\"}");
+        Built.Write(root, "game/package.json", Built.OurGame);
 
         var run = Built.Run(launcher);
 
@@ -34,16 +32,15 @@ public class JobTests {
 
     [Fact]
     public void SilentInstallEndsAtTheBaseGameCheckAndRefusesOtherArguments() {
-        string folder = Built.NewFolder(), target = Path.Combine(folder, "install");
-        string package = Built.Write(folder, "app.asar", "not the supported package");
+        string target = Path.Combine(Built.NewFolder(), "install");
 
-        var run = Built.Run(Built.SetupExe, "--install", package, target);
+        var run = Built.Install(target);
 
         Assert.Equal(1, run.Item1);
-        Assert.Equal(BaseGameCheck, run.Item3);
+        Assert.Equal(Built.BaseGameCheck, run.Item3);
         Assert.Empty(Directory.GetDirectories(target));
-        Assert.Equal(2, Built.Run(Built.SetupExe, "--install", package).Item1);
-        Assert.Equal(2, Built.Run(Built.SetupExe, "--repair", package, target).Item1);
+        Assert.Equal(2, Built.Run(Built.SetupExe, "--install", target).Item1);
+        Assert.Equal(2, Built.Run(Built.SetupExe, "--repair", "app.asar", target).Item1);
     }
 
     [Fact]
@@ -59,7 +56,7 @@ public class JobTests {
 
             string existing = Built.NewFolder();
             Built.Write(existing, "Survival-Prime-Evil.exe", "");
-            Built.Write(existing, "game/package.json", "{\"name\":\"survival-prime-evil\"}");
+            Built.Write(existing, "game/package.json", Built.OurGame);
             folder.Text = existing;
             Assert.Equal("Update Survival Prime Evil", heading.Text);
 

@@ -9,27 +9,19 @@ using System.Threading.Tasks;
 using Xunit;
 
 public class RuleTests {
-    private const string BaseGameCheck = "This installer requires D2 Survivors 2026.1130.1 (build 20261130.1).";
-    private const string OurGame = "{\"name\":\"survival-prime-evil\"}";
-
-    private static Tuple<int, string, string> Install(string folder) {
-        string package = Built.Write(Built.NewFolder(), "app.asar", "not the supported package");
-        return Built.Run(Built.SetupExe, "--install", package, folder);
-    }
-
     [Fact]
     public void InterruptedInstallIsRolledBackFromItsRecord() {
         string root = Built.NewFolder(), id = Guid.NewGuid().ToString("N"), backup = Path.Combine(root, ".prime-backup-" + id);
         string record = Path.Combine(root, ".prime-recovery");
         File.WriteAllLines(record, new[] { id, "replace", "new", "keep", "replace" });
-        Built.Write(backup, "game/package.json", OurGame);
+        Built.Write(backup, "game/package.json", Built.OurGame);
         Built.Write(backup, "Survival-Prime-Evil.exe", "saved launcher");
         Built.Write(root, "game/half.js", "half installed");
         Built.Write(root, "runtime/electron.exe", "half installed");
         Built.Write(root, "Prime-Evil-Update.exe", "kept updater");
         Built.Write(root, "Survival-Prime-Evil.exe", "half installed");
 
-        Assert.Equal(BaseGameCheck, Install(root).Item3);
+        Assert.Equal(Built.BaseGameCheck, Built.Install(root).Item3);
         Assert.True(File.Exists(Path.Combine(root, "game", "package.json")));
         Assert.False(File.Exists(Path.Combine(root, "game", "half.js")));
         Assert.False(Directory.Exists(Path.Combine(root, "runtime")));
@@ -39,7 +31,7 @@ public class RuleTests {
         Assert.False(Directory.Exists(backup));
 
         File.WriteAllLines(record, new[] { id, "replace", "new", "keep", "undo" });
-        var run = Install(root);
+        var run = Built.Install(root);
         Assert.Equal(1, run.Item1);
         Assert.Equal("Invalid setup recovery record.", run.Item3);
     }
@@ -47,11 +39,11 @@ public class RuleTests {
     [Fact]
     public void Build2MarkerPutsTheSavedGameBack() {
         string root = Built.NewFolder(), saved = "game-before-build2-" + Guid.NewGuid().ToString("N");
-        Built.Write(root, saved + "/package.json", OurGame);
+        Built.Write(root, saved + "/package.json", Built.OurGame);
         Built.Write(root, "Survival-Prime-Evil.exe", "");
         Built.Write(root, ".build2-recovery", saved);
 
-        Assert.Equal(BaseGameCheck, Install(root).Item3);
+        Assert.Equal(Built.BaseGameCheck, Built.Install(root).Item3);
         Assert.True(File.Exists(Path.Combine(root, "game", "package.json")));
         Assert.False(Directory.Exists(Path.Combine(root, saved)));
         Assert.False(File.Exists(Path.Combine(root, ".build2-recovery")));
@@ -61,12 +53,12 @@ public class RuleTests {
     public void InstallRefusesForeignFoldersAndAMissingPackage() {
         string busy = Built.NewFolder();
         Built.Write(busy, "notes.txt", "");
-        Assert.Equal("Choose an empty folder or your existing Survival Prime Evil folder.", Install(busy).Item3);
+        Assert.Equal("Choose an empty folder or your existing Survival Prime Evil folder.", Built.Install(busy).Item3);
 
         string other = Built.NewFolder();
         Built.Write(other, "Survival-Prime-Evil.exe", "");
         Built.Write(other, "game/package.json", "{\"name\":\"d2-survivors\"}");
-        Assert.Equal("The selected folder belongs to a different game.", Install(other).Item3);
+        Assert.Equal("The selected folder belongs to a different game.", Built.Install(other).Item3);
 
         var run = Built.Run(Built.SetupExe, "--install", Path.Combine(busy, "missing.asar"), Built.NewFolder());
         Assert.Equal(1, run.Item1);
