@@ -91,21 +91,21 @@ internal static class Setup {
     }
   }
   static void Install(string source, string root, string cache, Action<string,int> report, string hdCache = null) {
-    root = Path.GetFullPath(root); Directory.CreateDirectory(root); var install = Path.Combine(root, "game"); var executable = Path.Combine(root, "Survival-Prime-Evil.exe"); var runtime = Path.Combine(root, "runtime"); var bootstrapFile = Path.Combine(root, "Prime-Evil-Update.exe"); var recovery = Path.Combine(root, ".build2-recovery");
+    root = Path.GetFullPath(root); Directory.CreateDirectory(root); var game = Path.Combine(root, "game"); var executable = Path.Combine(root, "Survival-Prime-Evil.exe"); var runtime = Path.Combine(root, "runtime"); var recovery = Path.Combine(root, ".build2-recovery");
     using (new FileStream(Path.Combine(root, ".prime-setup.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)) {
-      if (File.Exists(recovery)) { var old = File.ReadAllText(recovery); if (!System.Text.RegularExpressions.Regex.IsMatch(old, "^game-before-build2-[a-f0-9]{32}$")) throw new IOException("Invalid recovery marker."); if (!Directory.Exists(install) && Directory.Exists(Safe(root, old))) Directory.Move(Safe(root, old), install); File.Delete(recovery); }
+      if (File.Exists(recovery)) { var old = File.ReadAllText(recovery); if (!System.Text.RegularExpressions.Regex.IsMatch(old, "^game-before-build2-[a-f0-9]{32}$")) throw new IOException("Invalid recovery marker."); if (!Directory.Exists(game) && Directory.Exists(Safe(root, old))) Directory.Move(Safe(root, old), game); File.Delete(recovery); }
       Recover(root);
-      bool resume = File.Exists(executable) && File.Exists(Path.Combine(install, "package.json"));
+      bool resume = File.Exists(executable) && File.Exists(Path.Combine(game, "package.json"));
       if (!resume && Directory.EnumerateFileSystemEntries(root).Any(p => Path.GetFileName(p) != ".prime-setup.lock")) throw new IOException("Choose an empty folder or your existing Survival Prime Evil folder.");
-      if (resume && new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(install, "package.json")))["name"].ToString() != "survival-prime-evil") throw new IOException("The selected folder belongs to a different game.");
+      if (resume && new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(game, "package.json")))["name"].ToString() != "survival-prime-evil") throw new IOException("The selected folder belongs to a different game.");
       foreach (var running in Process.GetProcessesByName("electron")) try { try { if (string.Equals(running.MainModule.FileName, Path.Combine(runtime, "electron.exe"), StringComparison.OrdinalIgnoreCase)) throw new IOException("Save and close Survival Prime Evil, then run the installer again."); } catch (System.ComponentModel.Win32Exception) { } catch (InvalidOperationException) { } } finally { running.Dispose(); }
       var id = Guid.NewGuid().ToString("N"); var stage = Safe(root, ".prime-stage-" + id); Directory.CreateDirectory(stage);
       try {
         source = Source(source, stage, report);
-        using (var packageFile = File.OpenRead(source)) using (var bootStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload")) using (var package = new ZipArchive(bootStream, ZipArchiveMode.Read)) {
+        using (var packageFile = File.OpenRead(source)) using (var payloadStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload")) using (var payload = new ZipArchive(payloadStream, ZipArchiveMode.Read)) {
           report("Verifying the game package", 32);
           if (Hash(packageFile) != SourceHash) throw new IOException("This installer requires D2 Survivors 2026.1130.1 (build 20261130.1).");
-          Row[] rows; using (var reader = new StreamReader(package.GetEntry("manifest.json").Open())) rows = new JavaScriptSerializer { MaxJsonLength = 8388608 }.Deserialize<Row[]>(reader.ReadToEnd());
+          Row[] rows; using (var reader = new StreamReader(payload.GetEntry("manifest.json").Open())) rows = new JavaScriptSerializer { MaxJsonLength = 8388608 }.Deserialize<Row[]>(reader.ReadToEnd());
           if (rows.Any(r => r.local != null) && (String.IsNullOrEmpty(hdCache) || !Directory.Exists(hdCache))) throw new IOException("Choose the folder containing the prepared HD art on this PC.");
           if (!File.Exists(Path.Combine(runtime, "electron.exe"))) Runtime(stage, cache, report);
           for (int i = 0; i < rows.Length; i++) {
@@ -119,14 +119,14 @@ internal static class Setup {
               if (i % 16 == 0) report("Verifying local HD artwork (" + (i + 1) + " / " + rows.Length + ")", 66 + 32 * i / rows.Length);
               continue;
             }
-            packageFile.Position = row.offset; var database = new byte[row.size]; int read = 0;
-            while (read < database.Length) { var n = packageFile.Read(database, read, database.Length - read); if (n == 0) throw new EndOfStreamException(); read += n; }
-            if (row.patch.Length != 0) using (var patchStream = package.GetEntry(row.patch).Open()) database = Patch(database, patchStream);
-            if (Hash(database) != row.sha) throw new IOException("Could not verify " + row.path);
-            dest = Safe(Path.Combine(stage, "game"), row.path); Directory.CreateDirectory(Path.GetDirectoryName(dest)); File.WriteAllBytes(dest, database);
+            packageFile.Position = row.offset; var content = new byte[row.size]; int read = 0;
+            while (read < content.Length) { var n = packageFile.Read(content, read, content.Length - read); if (n == 0) throw new EndOfStreamException(); read += n; }
+            if (row.patch.Length != 0) using (var patchStream = payload.GetEntry(row.patch).Open()) content = Patch(content, patchStream);
+            if (Hash(content) != row.sha) throw new IOException("Could not verify " + row.path);
+            dest = Safe(Path.Combine(stage, "game"), row.path); Directory.CreateDirectory(Path.GetDirectoryName(dest)); File.WriteAllBytes(dest, content);
             if (i % 8 == 0) report("Verifying game files · " + (i + 1) + " / " + rows.Length, 66 + 32 * i / rows.Length);
           }
-          foreach (var name in new[] { "Survival-Prime-Evil.exe", "Prime-Evil-Update.exe" }) package.GetEntry("bootstrap/" + name).ExtractToFile(Safe(stage, name));
+          foreach (var name in new[] { "Survival-Prime-Evil.exe", "Prime-Evil-Update.exe" }) payload.GetEntry("bootstrap/" + name).ExtractToFile(Safe(stage, name));
         }
         Commit(root, stage, id);
         report("Survival Prime Evil is ready", 100);
@@ -164,7 +164,6 @@ internal static class Setup {
       using (var chooser = new FolderBrowserDialog { Description = "Choose your prepared Prime Evil HD artwork folder (contains config.js and media).", ShowNewFolderButton = false }) {
         if (chooser.ShowDialog() != DialogResult.OK) return 0; hdCache = chooser.SelectedPath; }
     }
-    var defaultTarget = Path.Combine(Local, "Programs", "Survival Prime Evil HD Pilot");
-    var target = defaultTarget; using (var window = new SetupWindow(target, (finalTarget, report) => Setup.Install(null, finalTarget, null, report, hdCache))) Application.Run(window); return 0;
+    var target = Path.Combine(Local, "Programs", "Survival Prime Evil HD Pilot"); using (var window = new SetupWindow(target, (finalTarget, report) => Setup.Install(null, finalTarget, null, report, hdCache))) Application.Run(window); return 0;
   }
 }
